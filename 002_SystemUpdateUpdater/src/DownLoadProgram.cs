@@ -382,7 +382,7 @@ namespace SystemUpdate.Updater
 
 			try
 			{
-				MemoryStream ms = (MemoryStream)server.LoadFile(remotingFile,out totalBytes);
+				MemoryStream ms = (MemoryStream)server.LoadFile(remotingFile,ref totalBytes);
 				if (totalBytes > 0)
 				{
 					ms.WriteTo(fs);
@@ -441,7 +441,7 @@ namespace SystemUpdate.Updater
                 {
                     while (readBytes > 0)
                     {
-                        byte[] b = server.LoadFile(remotingFile, startPos, count, out readBytes);
+                        byte[] b = server.LoadFile(remotingFile, startPos, count, ref readBytes);
 
                         startPos += readBytes;
 
@@ -647,7 +647,7 @@ namespace SystemUpdate.Updater
                 readCount = readCount <= SplitBytes[0] ? readCount : (int)SplitBytes[0];
                 while (read > 0)
                 {
-                    byte[] b = server.LoadFile(rfile, pos, readCount, out read);
+                    byte[] b = server.LoadFile(rfile, pos, readCount, ref read);
 
                     if (read > 0)
                     {
@@ -698,7 +698,7 @@ namespace SystemUpdate.Updater
                 readCount = readCount <= SplitBytes[1] ? readCount : (int)SplitBytes[1];
                 while (read > 0)
                 {
-                    byte[] b = server.LoadFile(rfile, pos, readCount, out read);
+                    byte[] b = server.LoadFile(rfile, pos, readCount, ref read);
 
                     if (read > 0)
                     {
@@ -752,7 +752,7 @@ namespace SystemUpdate.Updater
                 readCount = readCount <= SplitBytes[2] ? readCount : (int)SplitBytes[2];
                 while (read > 0)
                 {
-                    byte[] b = server.LoadFile(rfile, pos, readCount, out read);
+                    byte[] b = server.LoadFile(rfile, pos, readCount, ref read);
 
                     if (read > 0)
                     {
@@ -805,7 +805,7 @@ namespace SystemUpdate.Updater
                 readCount = readCount <= SplitBytes[3] ? readCount : (int)SplitBytes[3];
                 while (read > 0)
                 {
-                    byte[] b = server.LoadFile(rfile, pos, readCount, out read);
+                    byte[] b = server.LoadFile(rfile, pos, readCount, ref read);
 
                     if (read > 0)
                     {
@@ -858,7 +858,7 @@ namespace SystemUpdate.Updater
                 readCount = readCount <= SplitBytes[4] ? readCount : (int)SplitBytes[4];
                 while (read > 0)
                 {
-                    byte[] b = server.LoadFile(rfile, pos, readCount, out read);
+                    byte[] b = server.LoadFile(rfile, pos, readCount, ref read);
 
                     if (read > 0)
                     {
