@@ -53,12 +53,13 @@ namespace SystemUpdate.Tests
             start.Arguments = (mono ? "\"" + exe + "\" " : "") + Port + " \"" + ReleasesFolder + "\"";
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
             server = Process.Start(start);
             string line = server.StandardOutput.ReadLine();
             if (line == null || !line.StartsWith("tcp://localhost:" + Port))
             {
                 Dispose();
-                throw new InvalidOperationException("the update server stand-in did not start: " + line);
+                throw new InvalidOperationException("the update server stand-in did not start: " + line + server.StandardError.ReadToEnd());
             }
         }
 

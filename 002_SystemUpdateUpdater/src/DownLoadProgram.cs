@@ -658,8 +658,11 @@ namespace SystemUpdate.Updater
                     currentBytes1 += read;
                     readCount = SplitBytes[0] - currentBytes1 > readCount ? readCount : (int)(SplitBytes[0] - currentBytes1);
 
-                    lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                    pbDownFile.Value += read;
+                    lock (pbDownFile)
+                    {
+                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
+                        pbDownFile.Value += read;
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -709,8 +712,11 @@ namespace SystemUpdate.Updater
                     currentBytes2 += read;
                     readCount = SplitBytes[1] - currentBytes2 > readCount ? readCount : (int)(SplitBytes[1] - currentBytes2);
 
-                    lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                    pbDownFile.Value += read;
+                    lock (pbDownFile)
+                    {
+                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
+                        pbDownFile.Value += read;
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -763,10 +769,12 @@ namespace SystemUpdate.Updater
                     currentBytes3 += read;
                     readCount = SplitBytes[2] - currentBytes3 > readCount ? readCount : (int)(SplitBytes[2] - currentBytes3);
 
-                    lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                    pbDownFile.Value += read;
+                    lock (pbDownFile)
+                    {
+                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
+                        pbDownFile.Value += read;
+                    }
                 }
-                fileUpdate += " --> " + descFile + "\n";
             }
             catch (System.Exception ex)
             {
@@ -816,8 +824,11 @@ namespace SystemUpdate.Updater
                     currentBytes4 += read;
                     readCount = SplitBytes[3] - currentBytes4 > readCount ? readCount : (int)(SplitBytes[3] - currentBytes4);
 
-                    lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                    pbDownFile.Value += read;
+                    lock (pbDownFile)
+                    {
+                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
+                        pbDownFile.Value += read;
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -869,8 +880,11 @@ namespace SystemUpdate.Updater
                     currentBytes5 += read;
                     readCount = SplitBytes[4] - currentBytes5 > readCount ? readCount : (int)(SplitBytes[4] - currentBytes5);
 
-                    lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                    pbDownFile.Value += read;
+                    lock (pbDownFile)
+                    {
+                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
+                        pbDownFile.Value += read;
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -1136,6 +1150,7 @@ namespace SystemUpdate.Updater
                         }
                         lvUpdateList.Items.Add(new ListViewItem(new string[] { CurrentResource.Name, this.formatString(CurrentResource.Size.ToString()), "0%" }));
                         fileCount++;
+                        finished1 = finished2 = finished3 = finished4 = finished5 = false;
                         switch (ThreadNum)
                         {
                             case 1:
@@ -1405,6 +1420,7 @@ namespace SystemUpdate.Updater
                         }
                         lvUpdateList.Items.Add(new ListViewItem(new string[] { CurrentResource.Name, this.formatString(CurrentResource.Size.ToString()), "0%" }));
                         fileCount++;
+                        finished1 = finished2 = finished3 = finished4 = finished5 = false;
                         switch (ThreadNum)
                         {
                             case 1:

@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+using SystemUpdate.Updater;
+using Xunit;
+
+namespace SystemUpdate.Tests
+{
+    [Collection("UpdateServer")]
+    public class ThreadedUpdateTests
+    {
+        private readonly UpdateServerFixture fixture;
+
+        public ThreadedUpdateTests(UpdateServerFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void UpdateFileWithFiveThreadsFetchesEveryFileAndShowsTheProgress()
+        {
+            string target = TestFolders.NewFolder();
+
+            DownLoadProgram program = RunUpdateFile(target, 5);
+
+            string[] files = { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "SystemUpdate.Common.dll", "sub/inner.txt" };
+            foreach (string name in files)
+            {
+                AssertSameFile(name, target);
+                Assert.Single(program.fileUpdate.Split('\n'), line => line == " --> " + System.IO.Path.GetFileName(name));
+            }
+            Assert.Equal(files.Length, program.lvUpdateList.Items.Count);
+            foreach (ListViewItem row in program.lvUpdateList.Items)
+            {
+                Assert.Equal("100%", row.SubItems[2].Text);
+            }
+            Assert.Equal("(6/6)", program.lbDownCount.Text);
+            Assert.Equal(program.pbDownFile.Maximum, program.pbDownFile.Value);
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(target, "_DownLoad_Temp")));
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(target, "Backup")));
+        }
+
+        [Fact]
+        public void UpdateFileWithTwoThreadsKeepsExistingDllsAndWaitsForEachFile()
+        {
+            string target = TestFolders.NewFolder();
+            byte[] old = TestFolders.Content(20, 99);
+            TestFolders.Write(target, "Plugin.dll", old);
+            TestFolders.Write(target, "readme.txt", old);
+
+            DownLoadProgram program = RunUpdateFile(target, 2);
+
+            Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Plugin.dll")));
+            foreach (string name in new[] { "big.bin", "small.txt", "readme.txt", "SystemUpdate.Common.dll", "sub/inner.txt" })
+            {
+                AssertSameFile(name, target);
+            }
+            Assert.Equal("(5/5)", program.lbDownCount.Text);
+            Assert.Equal(program.pbDownFile.Maximum, program.pbDownFile.Value);
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(target, "Backup")));
+        }
+
+        // Hands in a ListView and a ProgressBar as a caller's form does, starts UpdateFile() and waits for btnFinish.
+        private DownLoadProgram RunUpdateFile(string target, int threads)
+        {
+            DownLoadProgram program = new DownLoadProgram(UpdateServerFixture.Url, "update.log");
+            program.SourcePath = fixture.NewestFolder;
+            program.TargePath = target;
+            program.BackUpPath = "Backup";
+            program.BlnBack = true;
+            program.ThreadNum = threads;
+            program.lvUpdateList = new ListView();
+            program.lvUpdateList.View = View.Details;
+            program.lvUpdateList.Columns.Add("file");
+            program.lvUpdateList.Columns.Add("size");
+            program.lvUpdateList.Columns.Add("progress");
+            program.pbDownFile = new ProgressBar();
+            program.btnFinish.Enabled = false;
+
+            program.UpdateFile();
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!program.btnFinish.Enabled && watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            Assert.True(program.btnFinish.Enabled);
+            return program;
+        }
+
+        private void AssertSameFile(string relativePath, string target)
+        {
+            Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(fixture.NewestFolder, relativePath)), System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, relativePath)));
+        }
+    }
+}
