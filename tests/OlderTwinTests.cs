@@ -29,7 +29,7 @@ namespace SystemUpdate.Tests
 
             foreach (string name in new[] { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "sub/inner.txt" })
             {
-                Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(fixture.NewestFolder, name)), System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, name)));
+                fixture.AssertSameFile(name, target);
             }
             foreach (string name in new[] { "SystemUpdate.Common.dll", "update.log", "AppStart.exe" })
             {

@@ -56,7 +56,7 @@ namespace SystemUpdate.Tests
             Assert.Equal(8, count);
             foreach (string name in new[] { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "SystemUpdate.Common.dll", "sub/inner.txt" })
             {
-                AssertSameFile(name, target);
+                fixture.AssertSameFile(name, target);
                 Assert.Contains(System.IO.Path.GetFileName(name), program.fileUpdate);
             }
             Assert.False(System.IO.File.Exists(System.IO.Path.Combine(target, "update.log")));
@@ -82,9 +82,9 @@ namespace SystemUpdate.Tests
             program.CopyDirectory();
 
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "SystemUpdate.Common.dll")));
-            AssertSameFile("readme.txt", target);
-            AssertSameFile("Plugin.dll", target);
-            AssertSameFile("sub/inner.txt", target);
+            fixture.AssertSameFile("readme.txt", target);
+            fixture.AssertSameFile("Plugin.dll", target);
+            fixture.AssertSameFile("sub/inner.txt", target);
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Backup", "readme.txt")));
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Backup", "Plugin.dll")));
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Backup", "sub", "inner.txt")));
@@ -114,11 +114,6 @@ namespace SystemUpdate.Tests
             Assert.Equal("文件:...名称无效!升级失败!", error.Message);
             Assert.Equal(new[] { program.TargePath }, System.IO.Directory.GetFileSystemEntries(parent));
             Assert.Empty(System.IO.Directory.GetFileSystemEntries(program.TargePath));
-        }
-
-        private void AssertSameFile(string relativePath, string target)
-        {
-            Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(fixture.NewestFolder, relativePath)), System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, relativePath)));
         }
     }
 }

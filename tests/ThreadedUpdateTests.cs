@@ -26,7 +26,7 @@ namespace SystemUpdate.Tests
             string[] files = { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "SystemUpdate.Common.dll", "sub/inner.txt" };
             foreach (string name in files)
             {
-                AssertSameFile(name, target);
+                fixture.AssertSameFile(name, target);
                 Assert.Single(program.fileUpdate.Split('\n'), line => line == " --> " + System.IO.Path.GetFileName(name));
             }
             Assert.Equal(files.Length, program.lvUpdateList.Items.Count);
@@ -53,7 +53,7 @@ namespace SystemUpdate.Tests
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Plugin.dll")));
             foreach (string name in new[] { "big.bin", "small.txt", "readme.txt", "SystemUpdate.Common.dll", "sub/inner.txt" })
             {
-                AssertSameFile(name, target);
+                fixture.AssertSameFile(name, target);
             }
             Assert.Equal("(5/5)", program.lbDownCount.Text);
             Assert.Equal(program.pbDownFile.Maximum, program.pbDownFile.Value);
@@ -85,11 +85,6 @@ namespace SystemUpdate.Tests
             }
             Assert.True(program.btnFinish.Enabled);
             return program;
-        }
-
-        private void AssertSameFile(string relativePath, string target)
-        {
-            Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(fixture.NewestFolder, relativePath)), System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, relativePath)));
         }
     }
 }

@@ -67,6 +67,12 @@ namespace SystemUpdate.Tests
         public string NewestFolder { get; private set; }
         public string BadFolder { get; private set; }
 
+        // The file at relativePath in target is byte-equal to the newest release's.
+        public void AssertSameFile(string relativePath, string target)
+        {
+            Assert.Equal(System.IO.File.ReadAllBytes(System.IO.Path.Combine(NewestFolder, relativePath)), System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, relativePath)));
+        }
+
         public void Dispose()
         {
             if (!server.HasExited)
