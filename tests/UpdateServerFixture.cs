@@ -23,9 +23,9 @@ namespace SystemUpdate.Tests
 
         public UpdateServerFixture()
         {
-            ReleasesFolder = TestFolders.NewFolder();
-            TestFolders.Write(ReleasesFolder, "demo/1.0.0.0/readme.txt", TestFolders.Content(10, 1));
-            NewestFolder = System.IO.Path.Combine(ReleasesFolder, "demo", "1.2.0.0");
+            string releasesFolder = TestFolders.NewFolder();
+            TestFolders.Write(releasesFolder, "demo/1.0.0.0/readme.txt", TestFolders.Content(10, 1));
+            NewestFolder = System.IO.Path.Combine(releasesFolder, "demo", "1.2.0.0");
             TestFolders.Write(NewestFolder, "big.bin", TestFolders.Content(300001, 2));
             TestFolders.Write(NewestFolder, "small.txt", TestFolders.Content(3, 3));
             TestFolders.Write(NewestFolder, "readme.txt", TestFolders.Content(5000, 4));
@@ -34,7 +34,7 @@ namespace SystemUpdate.Tests
             TestFolders.Write(NewestFolder, "AppStart.exe", TestFolders.Content(60, 7));
             TestFolders.Write(NewestFolder, "sub/inner.txt", TestFolders.Content(700, 8));
             System.IO.File.Copy(typeof(SystemUpdate.Common.Resource).Assembly.Location, System.IO.Path.Combine(NewestFolder, "SystemUpdate.Common.dll"));
-            BadFolder = System.IO.Path.Combine(ReleasesFolder, "bad", "1.0.0.0");
+            BadFolder = System.IO.Path.Combine(releasesFolder, "bad", "1.0.0.0");
             TestFolders.Write(BadFolder, "...", TestFolders.Content(10, 9));
             TestFolders.Write(BadFolder, "ok.txt", TestFolders.Content(10, 10));
 
@@ -50,7 +50,7 @@ namespace SystemUpdate.Tests
             string exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateServer.exe");
             bool mono = Type.GetType("Mono.Runtime") != null;
             ProcessStartInfo start = new ProcessStartInfo(mono ? "mono" : exe);
-            start.Arguments = (mono ? "\"" + exe + "\" " : "") + Port + " \"" + ReleasesFolder + "\"";
+            start.Arguments = (mono ? "\"" + exe + "\" " : "") + Port + " \"" + releasesFolder + "\"";
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
@@ -63,7 +63,6 @@ namespace SystemUpdate.Tests
             }
         }
 
-        public string ReleasesFolder { get; private set; }
         public string NewestFolder { get; private set; }
         public string BadFolder { get; private set; }
 

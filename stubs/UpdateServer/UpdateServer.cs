@@ -104,16 +104,7 @@ namespace SystemUpdate.Stubs
             {
                 byte[] buffer = new byte[Math.Max(0, Math.Min(count, fs.Length - index))];
                 fs.Seek(index, System.IO.SeekOrigin.Begin);
-                rCount = 0;
-                int read;
-                while (rCount < buffer.Length && (read = fs.Read(buffer, rCount, buffer.Length - rCount)) > 0)
-                {
-                    rCount += read;
-                }
-                if (rCount < buffer.Length)
-                {
-                    Array.Resize(ref buffer, rCount);
-                }
+                rCount = fs.Read(buffer, 0, buffer.Length);
                 return buffer;
             }
         }
