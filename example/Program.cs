@@ -67,7 +67,7 @@ namespace SystemUpdate.Example
             program.lvUpdateList.Columns.Add("File", 260);
             program.lvUpdateList.Columns.Add("Size", 120);
             program.lvUpdateList.Columns.Add("Progress", 120);
-            program.pbDownFile = new LockedProgressBar();
+            program.pbDownFile = new ProgressBar();
             program.pbDownFile.Dock = DockStyle.Bottom;
 
             FlowLayoutPanel buttons = new FlowLayoutPanel();
@@ -86,7 +86,7 @@ namespace SystemUpdate.Example
             form.Controls.Add(buttons);
 
             program.btnStart.Click += (sender, e) => program.UpdateFile();
-            // UpdateFile() enables btnFinish from its own thread when every file is fetched.
+            // UpdateFile() enables btnFinish when every file is fetched.
             program.btnFinish.EnabledChanged += (sender, e) =>
             {
                 if (program.btnFinish.Enabled)
@@ -96,20 +96,6 @@ namespace SystemUpdate.Example
             };
             form.Shown += (sender, e) => program.btnStart.PerformClick();
             return form;
-        }
-
-        // UpdateFile() moves the bar from its own threads under lock (pbDownFile). Win32 hands such a change to the
-        // form's thread; Mono's WinForms does not, so this bar takes the same lock while it handles its messages,
-        // painting among them.
-        private class LockedProgressBar : ProgressBar
-        {
-            protected override void WndProc(ref Message m)
-            {
-                lock (this)
-                {
-                    base.WndProc(ref m);
-                }
-            }
         }
     }
 }

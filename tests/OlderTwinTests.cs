@@ -25,7 +25,7 @@ namespace SystemUpdate.Tests
             Assert.True(program.CheckNeedUpdate("1.0.0.0", ref updateUrl, ref serverVersion, UpdateServerFixture.Product));
             Assert.Equal("1.2.0.0", serverVersion);
             Assert.Equal(fixture.NewestFolder, updateUrl);
-            Assert.Equal(8, program.CopyDirectory());
+            Assert.Equal(10, program.CopyDirectory());
 
             foreach (string name in new[] { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "sub/inner.txt" })
             {

@@ -53,7 +53,7 @@ namespace SystemUpdate.Tests
 
             int count = program.CopyDirectory();
 
-            Assert.Equal(8, count);
+            Assert.Equal(10, count);
             foreach (string name in new[] { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "SystemUpdate.Common.dll", "sub/inner.txt" })
             {
                 fixture.AssertSameFile(name, target);
@@ -89,6 +89,42 @@ namespace SystemUpdate.Tests
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Backup", "Plugin.dll")));
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Backup", "sub", "inner.txt")));
             Assert.False(System.IO.File.Exists(System.IO.Path.Combine(target, "Backup", "SystemUpdate.Common.dll")));
+        }
+
+        // A backup left in Backup/sub by an earlier run makes the backup of sub/readme.txt fail: the installed
+        // sub/readme.txt stays, and so does the backup just made of readme.txt; in both twins.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CopyDirectoryKeepsTheInstalledFileAndOtherBackupsWhenABackupFails(bool olderTwin)
+        {
+            string target = TestFolders.NewFolder();
+            byte[] old = TestFolders.Content(20, 99);
+            TestFolders.Write(target, "readme.txt", old);
+            TestFolders.Write(target, "sub/readme.txt", old);
+            TestFolders.Write(target, "Backup/sub/readme.txt", TestFolders.Content(20, 98));
+            Func<int> copyDirectory;
+            if (olderTwin)
+            {
+                DownLoadProgram_BAK twin = new DownLoadProgram_BAK(fixture.NewestFolder, target);
+                twin.BackUpPath = "Backup";
+                twin.BlnBack = true;
+                copyDirectory = twin.CopyDirectory;
+            }
+            else
+            {
+                DownLoadProgram program = new DownLoadProgram(UpdateServerFixture.Url, "update.log");
+                program.SourcePath = fixture.NewestFolder;
+                program.TargePath = target;
+                program.BackUpPath = "Backup";
+                program.BlnBack = true;
+                copyDirectory = program.CopyDirectory;
+            }
+
+            Assert.Throws<System.IO.IOException>(() => copyDirectory());
+
+            Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "sub", "readme.txt")));
+            Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Backup", "readme.txt")));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Windows.Forms;
 using SystemUpdate.Updater;
 using Xunit;
@@ -21,20 +22,20 @@ namespace SystemUpdate.Tests
         {
             string target = TestFolders.NewFolder();
 
-            DownLoadProgram program = RunUpdateFile(target, 5);
+            DownLoadProgram program = RunUpdateFile(target, 5, true);
 
-            string[] files = { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "SystemUpdate.Common.dll", "sub/inner.txt" };
+            string[] files = { "big.bin", "small.txt", "readme.txt", "Plugin.dll", "SystemUpdate.Common.dll", "sub/inner.txt", "sub/readme.txt", "empty.txt" };
             foreach (string name in files)
             {
                 fixture.AssertSameFile(name, target);
-                Assert.Single(program.fileUpdate.Split('\n'), line => line == " --> " + System.IO.Path.GetFileName(name));
             }
+            Assert.Equal(files.Select(name => " --> " + System.IO.Path.GetFileName(name)).OrderBy(line => line), program.fileUpdate.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(line => line));
             Assert.Equal(files.Length, program.lvUpdateList.Items.Count);
             foreach (ListViewItem row in program.lvUpdateList.Items)
             {
                 Assert.Equal("100%", row.SubItems[2].Text);
             }
-            Assert.Equal("(6/6)", program.lbDownCount.Text);
+            Assert.Equal("(8/8)", program.lbDownCount.Text);
             Assert.Equal(program.pbDownFile.Maximum, program.pbDownFile.Value);
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(target, "_DownLoad_Temp")));
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(target, "Backup")));
@@ -48,20 +49,22 @@ namespace SystemUpdate.Tests
             TestFolders.Write(target, "Plugin.dll", old);
             TestFolders.Write(target, "readme.txt", old);
 
-            DownLoadProgram program = RunUpdateFile(target, 2);
+            DownLoadProgram program = RunUpdateFile(target, 2, false);
 
             Assert.Equal(old, System.IO.File.ReadAllBytes(System.IO.Path.Combine(target, "Plugin.dll")));
             foreach (string name in new[] { "big.bin", "small.txt", "readme.txt", "SystemUpdate.Common.dll", "sub/inner.txt" })
             {
                 fixture.AssertSameFile(name, target);
             }
-            Assert.Equal("(5/5)", program.lbDownCount.Text);
+            Assert.Equal("(7/7)", program.lbDownCount.Text);
             Assert.Equal(program.pbDownFile.Maximum, program.pbDownFile.Value);
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(target, "Backup")));
         }
 
         // Hands in a ListView and a ProgressBar as a caller's form does, starts UpdateFile() and waits for btnFinish.
-        private DownLoadProgram RunUpdateFile(string target, int threads)
+        // On a form, this thread shows the controls and handles their messages while it waits; the count and
+        // btnFinish must then change on it.
+        private DownLoadProgram RunUpdateFile(string target, int threads, bool onForm)
         {
             DownLoadProgram program = new DownLoadProgram(UpdateServerFixture.Url, "update.log");
             program.SourcePath = fixture.NewestFolder;
@@ -76,14 +79,26 @@ namespace SystemUpdate.Tests
             program.lvUpdateList.Columns.Add("progress");
             program.pbDownFile = new ProgressBar();
             program.btnFinish.Enabled = false;
+            int changesOffThread = 0;
+            Form form = new Form();
+            if (onForm)
+            {
+                form.Controls.AddRange(new Control[] { program.lvUpdateList, program.pbDownFile, program.lbDownCount, program.btnFinish });
+                form.Show();
+                EventHandler changed = (sender, e) => changesOffThread += form.InvokeRequired ? 1 : 0;
+                program.lbDownCount.TextChanged += changed;
+                program.btnFinish.EnabledChanged += changed;
+            }
 
             program.UpdateFile();
             Stopwatch watch = Stopwatch.StartNew();
             while (!program.btnFinish.Enabled && watch.Elapsed < TimeSpan.FromSeconds(60))
             {
-                System.Threading.Thread.Sleep(50);
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
             }
             Assert.True(program.btnFinish.Enabled);
+            Assert.Equal(0, changesOffThread);
             return program;
         }
     }

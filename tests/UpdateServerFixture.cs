@@ -33,6 +33,8 @@ namespace SystemUpdate.Tests
             TestFolders.Write(NewestFolder, "update.log", TestFolders.Content(50, 6));
             TestFolders.Write(NewestFolder, "AppStart.exe", TestFolders.Content(60, 7));
             TestFolders.Write(NewestFolder, "sub/inner.txt", TestFolders.Content(700, 8));
+            TestFolders.Write(NewestFolder, "sub/readme.txt", TestFolders.Content(800, 11));
+            TestFolders.Write(NewestFolder, "empty.txt", new byte[0]);
             System.IO.File.Copy(typeof(SystemUpdate.Common.Resource).Assembly.Location, System.IO.Path.Combine(NewestFolder, "SystemUpdate.Common.dll"));
             BadFolder = System.IO.Path.Combine(releasesFolder, "bad", "1.0.0.0");
             TestFolders.Write(BadFolder, "...", TestFolders.Content(10, 9));

@@ -242,7 +242,7 @@ namespace SystemUpdate.Updater
                 {
                     return;
                 }
-                string backDir = descFile.Substring(targePath.Length + 1);
+                string backDir = descFile.Substring(targePath.TrimEnd('\\').Length + 1);
                 string backFile = descFile.Substring(descFile.LastIndexOf("\\") + 1);
 
                 string BakfileTarg = System.IO.Path.Combine(TargePath, backupPath);
@@ -267,7 +267,7 @@ namespace SystemUpdate.Updater
                 {
                     throw ex;
                 }
-                finally
+                //备份成功后才删除原文件
                 {
                     System.IO.FileInfo fi = new System.IO.FileInfo(descFile);
                     if (fi.Attributes.ToString().ToLower().IndexOf("readonly") != -1)
@@ -423,7 +423,7 @@ namespace SystemUpdate.Updater
                     if (this.BlnBack)
                     {
                         string str = System.IO.Path.Combine(this.TargePath, backupPath);
-                        str = System.IO.Path.Combine(str,descFile.Substring(descFile.LastIndexOf("\\") + 1));
+                        str = System.IO.Path.Combine(str,descFile.Substring(targePath.TrimEnd('\\').Length + 1));
                         if (System.IO.File.Exists(str))
                         {
                             System.IO.File.Delete(str);
@@ -660,8 +660,8 @@ namespace SystemUpdate.Updater
 
                     lock (pbDownFile)
                     {
-                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                        pbDownFile.Value += read;
+                        ChangeControl(lvUpdateList, delegate { lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = (FileBytes == 0 ? 100 : (int)(currentBytes * 100 / FileBytes)).ToString() + "%"; });
+                        ChangeControl(pbDownFile, delegate { pbDownFile.Value += read; });
                     }
                 }
             }
@@ -671,9 +671,9 @@ namespace SystemUpdate.Updater
             }
             finally
             {
-                finished1 = true;
                 w.Close();
                 fs.Close();
+                finished1 = true;
             }
         }
 
@@ -714,8 +714,8 @@ namespace SystemUpdate.Updater
 
                     lock (pbDownFile)
                     {
-                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                        pbDownFile.Value += read;
+                        ChangeControl(lvUpdateList, delegate { lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = (FileBytes == 0 ? 100 : (int)(currentBytes * 100 / FileBytes)).ToString() + "%"; });
+                        ChangeControl(pbDownFile, delegate { pbDownFile.Value += read; });
                     }
                 }
             }
@@ -725,9 +725,9 @@ namespace SystemUpdate.Updater
             }
             finally
             {
-                finished2 = true;
                 w.Close();
                 fs.Close();
+                finished2 = true;
             }
 
         }
@@ -771,8 +771,8 @@ namespace SystemUpdate.Updater
 
                     lock (pbDownFile)
                     {
-                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                        pbDownFile.Value += read;
+                        ChangeControl(lvUpdateList, delegate { lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = (FileBytes == 0 ? 100 : (int)(currentBytes * 100 / FileBytes)).ToString() + "%"; });
+                        ChangeControl(pbDownFile, delegate { pbDownFile.Value += read; });
                     }
                 }
             }
@@ -782,9 +782,9 @@ namespace SystemUpdate.Updater
             }
             finally
             {
-                finished3 = true;
                 w.Close();
                 fs.Close();
+                finished3 = true;
             }
 
         }
@@ -826,8 +826,8 @@ namespace SystemUpdate.Updater
 
                     lock (pbDownFile)
                     {
-                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                        pbDownFile.Value += read;
+                        ChangeControl(lvUpdateList, delegate { lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = (FileBytes == 0 ? 100 : (int)(currentBytes * 100 / FileBytes)).ToString() + "%"; });
+                        ChangeControl(pbDownFile, delegate { pbDownFile.Value += read; });
                     }
                 }
             }
@@ -837,9 +837,9 @@ namespace SystemUpdate.Updater
             }
             finally
             {
-                finished4 = true;
                 w.Close();
                 fs.Close();
+                finished4 = true;
             }
 
 
@@ -882,8 +882,8 @@ namespace SystemUpdate.Updater
 
                     lock (pbDownFile)
                     {
-                        lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = ((int)(currentBytes * 100 / FileBytes)).ToString() + "%";
-                        pbDownFile.Value += read;
+                        ChangeControl(lvUpdateList, delegate { lvUpdateList.Items[lvUpdateList.Items.Count - 1].SubItems[2].Text = (FileBytes == 0 ? 100 : (int)(currentBytes * 100 / FileBytes)).ToString() + "%"; });
+                        ChangeControl(pbDownFile, delegate { pbDownFile.Value += read; });
                     }
                 }
             }
@@ -893,11 +893,23 @@ namespace SystemUpdate.Updater
             }
             finally
             {
-                finished5 = true;
                 w.Close();
                 fs.Close();
+                finished5 = true;
             }
 
+        }
+        //控件只在创建它的界面线程上改动
+        private static void ChangeControl(Control control, MethodInvoker change)
+        {
+            if (control.InvokeRequired)
+            {
+                control.Invoke(change);
+            }
+            else
+            {
+                change();
+            }
         }
         private string formatString(string  str)
         {
@@ -1078,9 +1090,9 @@ namespace SystemUpdate.Updater
         {
             GetFiles();//取得文件个数，用以作分母
             downCount = 0; //初始化指为0
-            lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
-            pbDownFile.Value = 0;          // value 为0
-            pbDownFile.Maximum = fileAllBytes;// 特别注意重大这里，这指定的进度条的最大值
+            ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
+            ChangeControl(pbDownFile, delegate { pbDownFile.Value = 0; });          // value 为0
+            ChangeControl(pbDownFile, delegate { pbDownFile.Maximum = fileAllBytes; });// 特别注意重大这里，这指定的进度条的最大值
             this.K = 1;
             bool dvalue = false;
             string rpath = SourcePath;
@@ -1140,7 +1152,7 @@ namespace SystemUpdate.Updater
                         {
                             if (this.BlnBack)
                             {
-                                string str = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath,this.backupPath), DescFile.Substring(DescFile.LastIndexOf("\\") + 1));
+                                string str = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath,this.backupPath), DescFile.Substring(targePath.TrimEnd('\\').Length + 1));
                                 if (System.IO.File.Exists(str))
                                 {
                                     System.IO.File.Delete(str);
@@ -1148,7 +1160,7 @@ namespace SystemUpdate.Updater
                             }
                             throw ex;
                         }
-                        lvUpdateList.Items.Add(new ListViewItem(new string[] { CurrentResource.Name, this.formatString(CurrentResource.Size.ToString()), "0%" }));
+                        ChangeControl(lvUpdateList, delegate { lvUpdateList.Items.Add(new ListViewItem(new string[] { CurrentResource.Name, this.formatString(CurrentResource.Size.ToString()), "0%" })); });
                         fileCount++;
                         finished1 = finished2 = finished3 = finished4 = finished5 = false;
                         switch (ThreadNum)
@@ -1167,7 +1179,7 @@ namespace SystemUpdate.Updater
 
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
 
@@ -1176,7 +1188,7 @@ namespace SystemUpdate.Updater
 
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1197,14 +1209,14 @@ namespace SystemUpdate.Updater
                                     tDown2.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1228,14 +1240,14 @@ namespace SystemUpdate.Updater
                                     tDown3.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1262,14 +1274,14 @@ namespace SystemUpdate.Updater
                                     tDown4.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1299,7 +1311,7 @@ namespace SystemUpdate.Updater
                                     tDown5.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
 
@@ -1307,7 +1319,7 @@ namespace SystemUpdate.Updater
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1325,14 +1337,14 @@ namespace SystemUpdate.Updater
                                     tDown1.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1357,7 +1369,7 @@ namespace SystemUpdate.Updater
                 this.DeleteBackUpDirectory(TmpDownFile);
             }
             
-            btnFinish.Enabled = true;
+            ChangeControl(btnFinish, delegate { btnFinish.Enabled = true; });
         }
         public int TStart(string sourePath, string targetPath)
         {
@@ -1410,7 +1422,7 @@ namespace SystemUpdate.Updater
                         {
                             if (this.BlnBack)
                             {
-                                string str = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath, this.backupPath), DescFile.Substring(DescFile.LastIndexOf("\\") + 1));
+                                string str = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath, this.backupPath), DescFile.Substring(targePath.TrimEnd('\\').Length + 1));
                                 if (System.IO.File.Exists(str))
                                 {
                                     System.IO.File.Delete(str);
@@ -1418,7 +1430,7 @@ namespace SystemUpdate.Updater
                             }
                             throw ex;
                         }
-                        lvUpdateList.Items.Add(new ListViewItem(new string[] { CurrentResource.Name, this.formatString(CurrentResource.Size.ToString()), "0%" }));
+                        ChangeControl(lvUpdateList, delegate { lvUpdateList.Items.Add(new ListViewItem(new string[] { CurrentResource.Name, this.formatString(CurrentResource.Size.ToString()), "0%" })); });
                         fileCount++;
                         finished1 = finished2 = finished3 = finished4 = finished5 = false;
                         switch (ThreadNum)
@@ -1437,7 +1449,7 @@ namespace SystemUpdate.Updater
 
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
 
@@ -1445,7 +1457,7 @@ namespace SystemUpdate.Updater
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1466,14 +1478,14 @@ namespace SystemUpdate.Updater
                                     tDown2.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1497,14 +1509,14 @@ namespace SystemUpdate.Updater
                                     tDown3.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1531,14 +1543,14 @@ namespace SystemUpdate.Updater
                                     tDown4.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1568,7 +1580,7 @@ namespace SystemUpdate.Updater
                                     tDown5.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
 
@@ -1576,7 +1588,7 @@ namespace SystemUpdate.Updater
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;
@@ -1594,14 +1606,14 @@ namespace SystemUpdate.Updater
                                     tDown1.Start();
                                     while (!finished)
                                     {
-                                        this.label2.Text = K.ToString();
+                                        ChangeControl(label2, delegate { this.label2.Text = K.ToString(); });
                                         this.K++;
                                     }
                                     if (finished)
                                     {
                                         CreateFile();
                                         downCount += 1;
-                                        lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")";
+                                        ChangeControl(lbDownCount, delegate { lbDownCount.Text = "(" + downCount.ToString() + "/" + allCount.ToString() + ")"; });
 
                                     }
                                     break;

@@ -192,7 +192,7 @@ namespace SystemUpdate.Updater
             {
                 if (File.Exists(descFile))
                 {
-                    string file = descFile.Substring(targePath.Length + 1);
+                    string file = descFile.Substring(targePath.TrimEnd('\\').Length + 1);
                     string fileName = descFile.Substring(descFile.LastIndexOf("\\") + 1);
                     string bakPath = Path.Combine(TargePath, this.backupPath);
                     if (!Directory.Exists(bakPath))
@@ -211,7 +211,7 @@ namespace SystemUpdate.Updater
                     {
                         throw ex;
                     }
-                    finally
+                    //备份成功后才删除原文件
                     {
                         FileInfo bakFile = new FileInfo(descFile);
                         if (bakFile.Attributes.ToString().ToLower().IndexOf("readonly") != -1)
@@ -394,7 +394,7 @@ namespace SystemUpdate.Updater
                     if (BlnBack)
                     {
                         string path = Path.Combine(TargePath, backupPath);
-                        path = Path.Combine(path, descFile.Substring(descFile.LastIndexOf("\\") + 1));
+                        path = Path.Combine(path, descFile.Substring(targePath.TrimEnd('\\').Length + 1));
                         if (File.Exists(path))
                         {
                             File.Delete(path);
