@@ -80,9 +80,9 @@ namespace SystemUpdate.Tests
             program.pbDownFile = new ProgressBar();
             program.btnFinish.Enabled = false;
             int changesOffThread = 0;
-            Form form = new Form();
             if (onForm)
             {
+                Form form = new Form();
                 form.Controls.AddRange(new Control[] { program.lvUpdateList, program.pbDownFile, program.lbDownCount, program.btnFinish });
                 form.Show();
                 EventHandler changed = (sender, e) => changesOffThread += form.InvokeRequired ? 1 : 0;
