@@ -14,8 +14,7 @@ namespace SystemUpdate.Updater
 	{
 		public DownLoadProgram()
 		{
-			IUpdateServer service=(IUpdateServer)Activator.GetObject(typeof(IUpdateServer),URL+typeof(IUpdateServer).Name.Substring(1));
-			server=service;
+			server=(IUpdateServer)Activator.GetObject(typeof(IUpdateServer),URL+typeof(IUpdateServer).Name.Substring(1));
 		}
 		public DownLoadProgram(string url, string _exceptionFileList)
 		{
@@ -38,8 +37,7 @@ namespace SystemUpdate.Updater
             K=1;
             dFiles="";
 			_Url = url;
-			IUpdateServer service=(IUpdateServer)Activator.GetObject(typeof(IUpdateServer),URL+typeof(IUpdateServer).Name.Substring(1));
-			server=service;
+			server=(IUpdateServer)Activator.GetObject(typeof(IUpdateServer),URL+typeof(IUpdateServer).Name.Substring(1));
 		}
 
 		#region 属性
@@ -736,8 +734,6 @@ namespace SystemUpdate.Updater
         {
             finished3 = false;               //is download finished
             int readCount = READ_COUNT;		//read bytes one time,can't greater this values
-            string descFile = this.Filename;
-
             string rfile = RemotingFile;
             int read = 1;					//really bytes dowloaded ,when the download finished , the value will 0
             long pos = SplitBytes[0] + SplitBytes[1];		//Reading starting position
@@ -1106,10 +1102,9 @@ namespace SystemUpdate.Updater
                 this.DeleteBackUpDirectory(TmpDownFile);
             }
             System.IO.Directory.CreateDirectory(TmpDownFile).Attributes = System.IO.FileAttributes.Hidden;
-            foreach (object obj in DirectoryList)
+            foreach (DictionaryEntry de in DirectoryList)
             {
                 _SplitBytes = null;
-                DictionaryEntry de = (DictionaryEntry)obj;
 
                 CurrentResource = (Resource)de.Value;
                 if (!System.IO.Directory.Exists(tpath))
@@ -1376,10 +1371,9 @@ namespace SystemUpdate.Updater
             bool dvalue = false;
             DirectoryList = server.GetDirectoryContents(sourePath, false);
             targetPath = targetPath.LastIndexOf("\\", targetPath.Length - 1, 1) > 0 ? targetPath : targetPath + "\\";
-            foreach (object obj in DirectoryList)
+            foreach (DictionaryEntry de in DirectoryList)
             {
                 _SplitBytes = null;
-                DictionaryEntry de = (DictionaryEntry)obj;
 
                 CurrentResource = (Resource)de.Value;
                 if (!System.IO.Directory.Exists(targetPath))
@@ -1653,8 +1647,7 @@ namespace SystemUpdate.Updater
         {
             get
             {
-                int len=dFiles.Split(new char[]{';'},System.StringSplitOptions.RemoveEmptyEntries).Length;
-                return len;
+                return dFiles.Split(new char[]{';'},System.StringSplitOptions.RemoveEmptyEntries).Length;
             }
         }
         //获取临时文件夹路径
@@ -1682,10 +1675,9 @@ namespace SystemUpdate.Updater
             }
             System.IO.Directory.CreateDirectory(TmpDownFile).Attributes = System.IO.FileAttributes.Hidden;
 
-            foreach (object obj in DirectoryList)
+            foreach (DictionaryEntry de in DirectoryList)
             {
                 _SplitBytes = null;
-                DictionaryEntry de = (DictionaryEntry)obj;
 
                 CurrentResource = (Resource)de.Value;
                 if (!System.IO.Directory.Exists(targetPath))
@@ -1722,10 +1714,9 @@ namespace SystemUpdate.Updater
 
             DirectoryList = server.GetDirectoryContents(sourePath, false);
             targetPath = targetPath.LastIndexOf("\\", targetPath.Length - 1, 1) > 0 ? targetPath : targetPath + "\\";
-            foreach (object obj in DirectoryList)
+            foreach (DictionaryEntry de in DirectoryList)
             {
                 _SplitBytes = null;
-                DictionaryEntry de = (DictionaryEntry)obj;
 
                 CurrentResource = (Resource)de.Value;
                 if (!System.IO.Directory.Exists(targetPath))
