@@ -420,11 +420,11 @@ namespace SystemUpdate.Updater
                 {
                     if (this.BlnBack)
                     {
-                        string str = System.IO.Path.Combine(this.TargePath, backupPath);
-                        str = System.IO.Path.Combine(str,descFile.Substring(targePath.TrimEnd('\\').Length + 1));
-                        if (System.IO.File.Exists(str))
+                        string backupFile = System.IO.Path.Combine(this.TargePath, backupPath);
+                        backupFile = System.IO.Path.Combine(backupFile,descFile.Substring(targePath.TrimEnd('\\').Length + 1));
+                        if (System.IO.File.Exists(backupFile))
                         {
-                            System.IO.File.Delete(str);
+                            System.IO.File.Delete(backupFile);
                         }
                     }
                     throw ex;
@@ -482,7 +482,7 @@ namespace SystemUpdate.Updater
 		private SortedList directoryList;
 		private long currentFileSize;
 		private int fileCount;
-		private int fileTatol;
+		private int fileTotal;
 		private string sourcePath;
 
 		public string SourcePath
@@ -1090,7 +1090,7 @@ namespace SystemUpdate.Updater
             ChangeControl(pbDownFile, delegate { pbDownFile.Value = 0; });          // value 为0
             ChangeControl(pbDownFile, delegate { pbDownFile.Maximum = fileAllBytes; });// 特别注意重大这里，这指定的进度条的最大值
             this.K = 1;
-            bool dvalue = false;
+            bool needDownload = false;
             string rpath = SourcePath;
             string tpath = TargePath;
             this.fileUpdate = "\n";
@@ -1124,17 +1124,17 @@ namespace SystemUpdate.Updater
                     }
                     if (Filename.IndexOf("AppStart") >=0 || Filename.Trim() == "" || exceptionFileList.ToUpper().Contains(Filename.ToUpper()))
                     {
-                        dvalue = false;
+                        needDownload = false;
                     }
                     else if (!System.IO.File.Exists(targetfile) || fileLists.Contains(Filename) || (FileType.ToUpper() != "EXE" && FileType.ToUpper() != "DLL"))
                     {
-                        dvalue = true;
+                        needDownload = true;
                     }
                     else
                     {
-                        dvalue = false;
+                        needDownload = false;
                     }
-                    if (dvalue)
+                    if (needDownload)
                     {
                         RemotingFile = CurrentResource.Url;
                         DescFile = targetfile;
@@ -1147,10 +1147,10 @@ namespace SystemUpdate.Updater
                         {
                             if (this.BlnBack)
                             {
-                                string str = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath,this.backupPath), DescFile.Substring(targePath.TrimEnd('\\').Length + 1));
-                                if (System.IO.File.Exists(str))
+                                string backupFile = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath,this.backupPath), DescFile.Substring(targePath.TrimEnd('\\').Length + 1));
+                                if (System.IO.File.Exists(backupFile))
                                 {
-                                    System.IO.File.Delete(str);
+                                    System.IO.File.Delete(backupFile);
                                 }
                             }
                             throw ex;
@@ -1368,7 +1368,7 @@ namespace SystemUpdate.Updater
         }
         public int TStart(string sourePath, string targetPath)
         {
-            bool dvalue = false;
+            bool needDownload = false;
             DirectoryList = server.GetDirectoryContents(sourePath, false);
             targetPath = targetPath.LastIndexOf("\\", targetPath.Length - 1, 1) > 0 ? targetPath : targetPath + "\\";
             foreach (DictionaryEntry de in DirectoryList)
@@ -1393,17 +1393,17 @@ namespace SystemUpdate.Updater
                     }
                     if (Filename.IndexOf("AppStart") >= 0 || Filename.Trim()==""|| exceptionFileList.ToUpper().Contains(Filename.ToUpper()))
                     {
-                        dvalue = false;
+                        needDownload = false;
                     }
                     else if (!System.IO.File.Exists(targetfile) || fileLists.Contains(Filename) || (FileType.ToUpper() != "EXE" && FileType.ToUpper() != "DLL"))
                     {
-                        dvalue = true;
+                        needDownload = true;
                     }
                     else
                     {
-                        dvalue = false;
+                        needDownload = false;
                     }
-                    if (dvalue)
+                    if (needDownload)
                     {
                         RemotingFile = CurrentResource.Url;
                         DescFile = targetfile;
@@ -1416,10 +1416,10 @@ namespace SystemUpdate.Updater
                         {
                             if (this.BlnBack)
                             {
-                                string str = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath, this.backupPath), DescFile.Substring(targePath.TrimEnd('\\').Length + 1));
-                                if (System.IO.File.Exists(str))
+                                string backupFile = System.IO.Path.Combine(System.IO.Path.Combine(this.TargePath, this.backupPath), DescFile.Substring(targePath.TrimEnd('\\').Length + 1));
+                                if (System.IO.File.Exists(backupFile))
                                 {
-                                    System.IO.File.Delete(str);
+                                    System.IO.File.Delete(backupFile);
                                 }
                             }
                             throw ex;

@@ -19,7 +19,7 @@ namespace SystemUpdate.Updater
         private static string _Url = "";
         private int fileCount;         //下载文件计数
         private SortedList directoryList; //目录列表 
-        private int fileTatol;		  //下载文件总数
+        private int fileTotal;		  //下载文件总数
         public string fileLists = "";	  
         public string fileUpdate="";
         //更新服务
@@ -368,7 +368,7 @@ namespace SystemUpdate.Updater
         public void UpdateFile(string remotingFile, string descFile, int count)
         {
             string fileName = "";
-            string houzui = "";
+            string fileType = "";
             try
             {
                 fileName = descFile.Substring(descFile.LastIndexOf('\\') + 1);
@@ -376,13 +376,13 @@ namespace SystemUpdate.Updater
             catch
             {
             }
-            houzui = fileName.Substring(fileName.LastIndexOf('.') + 1);
+            fileType = fileName.Substring(fileName.LastIndexOf('.') + 1);
             if (fileName.IndexOf("AppStart") >= 0 || fileName.Trim() == "" || fileName.Trim() == "DevExpress.Utils3.dll" || fileName.Trim() == "ICSharpCode.SharpZipLib.dll" || fileName.Trim() == "SystemUpdate.Common.dll" || fileName.Trim() == "SystemUpdate.Updater.dll" || fileName.Trim() == "SystemUpdate.Server.dll" || fileName.Trim() == "update.log")
             {
                 return;
             }
 
-            if (!File.Exists(descFile) || fileLists.Contains(fileName) || (houzui.ToUpper() != "EXE" && houzui.ToUpper() != "DLL"))
+            if (!File.Exists(descFile) || fileLists.Contains(fileName) || (fileType.ToUpper() != "EXE" && fileType.ToUpper() != "DLL"))
             {
                 try
                 {
